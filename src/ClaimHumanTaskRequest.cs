@@ -1,0 +1,3 @@
+namespace BriveRel.AspNetCore;
+
+public sealed record ClaimHumanTaskRequest(string Assignee, long ExpectedVersion);

@@ -1,0 +1,3 @@
+namespace BriveRel.AspNetCore;
+
+public sealed record DeployDefinitionRequest(WorkflowDefinition Definition);
