@@ -48,9 +48,6 @@ public sealed class LorrovexWorkflowLifecycleOutboxService : IHostedService, IDi
 
     public Task StopAsync(CancellationToken cancellationToken)
     {
-        // A stop token that is already canceled throws here, before unsubscribing or completing
-        // the writer.
-        cancellationToken.ThrowIfCancellationRequested();
         Unsubscribe();
         // TryComplete rather than Complete because Dispose also completes the writer, and a second
         // completion must not throw.

@@ -15,7 +15,6 @@ using BriveRel.Activities.Grpc;
 using Microsoft.AspNetCore.Http;
 using Robotico.Outbox;
 using Robotico.Outbox.InMemory;
-using Robotico.Result;
 
 namespace BriveRel.AspNetCore;
 
@@ -71,6 +70,7 @@ public static class LorrovexWorkflowServiceCollectionExtensions
         // The hosted service is resolved from the registered singleton, so code that injects
         // HumanTaskSlaEscalationService gets the running instance rather than a second copy.
         services.AddHostedService(sp => sp.GetRequiredService<HumanTaskSlaEscalationService>());
+        services.AddHostedService(sp => sp.GetRequiredService<LocalActivityHost>());
 
         return services;
     }
@@ -282,10 +282,10 @@ public static class LorrovexWorkflowServiceCollectionExtensions
     }
 
     /// <summary>
-    /// Unlike the LorrovexDb bundle, this type does not implement a dispose method, so the container
-    /// does not close its database.
+    /// Like the LorrovexDb bundle, the container disposes this singleton on shutdown, which closes
+    /// the database so the same path can be opened again.
     /// </summary>
-    internal sealed class LorrovexDocsPersistenceBundle
+    internal sealed class LorrovexDocsPersistenceBundle : IAsyncDisposable
     {
         internal LorrovexDocsPersistenceBundle((LorrovexDocs.ILorrovexDatabase database, LorrovexDocsEventStore eventStore, LorrovexDocsDefinitionStore definitionStore, LorrovexDocsInstanceStore instanceStore, LorrovexDocsTaskStore taskStore, LorrovexDocsWorkflowSnapshotStore snapshotStore) opened)
         {
@@ -303,5 +303,11 @@ public static class LorrovexWorkflowServiceCollectionExtensions
         internal LorrovexDocsInstanceStore InstanceStore { get; }
         internal LorrovexDocsTaskStore TaskStore { get; }
         internal LorrovexDocsWorkflowSnapshotStore SnapshotStore { get; }
+
+        public ValueTask DisposeAsync()
+        {
+            Database.Dispose();
+            return ValueTask.CompletedTask;
+        }
     }
 }

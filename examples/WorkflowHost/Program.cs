@@ -1,0 +1,138 @@
+// Example host: the host's part around the workflow library (authentication, Kestrel, starting
+// instances) and no more.
+using System.Net;
+using System.Security.Claims;
+using System.Security.Cryptography.X509Certificates;
+using System.Text.Json.Nodes;
+using System.Threading.Channels;
+using BriveRel;
+using BriveRel.Activities;
+using BriveRel.AspNetCore;
+using BriveRel.Runtime;
+using Microsoft.AspNetCore.Server.Kestrel.Core;
+using Microsoft.AspNetCore.Server.Kestrel.Https;
+
+var builder = WebApplication.CreateBuilder(args);
+var settings = builder.Configuration.GetSection("Workflow");
+var persistence = settings["Persistence"] ?? "InMemory";
+var databasePath = settings["DatabasePath"] ?? "workflow.db";
+
+builder.Services.AddLorrovexWorkflow(workflow =>
+{
+    if (persistence == "LorrovexDocs")
+    {
+        workflow.UseLorrovexDocsPersistence(databasePath);
+    }
+    else if (persistence == "LorrovexDb")
+    {
+        workflow.UseLorrovexDbPersistence(databasePath);
+    }
+
+    workflow.UseTimerWheel().UseOpenTelemetryInstrumentation();
+});
+builder.Services.AddLorrovexWorkflowAuthorization();
+builder.Services.AddLorrovexWorkflowGrpc();
+builder.Services.AddLorrovexWorkflowLifecycleOutbox();
+builder.Services.AddLorrovexWorkflowRoboticoOutbox();
+
+var tls = LorrovexWorkflowGrpcTlsOptions.FromEnvironment();
+builder.WebHost.ConfigureKestrel(kestrel =>
+{
+    kestrel.Listen(IPAddress.Loopback, settings.GetValue("HttpPort", 5080), listen => listen.Protocols = HttpProtocols.Http1);
+    kestrel.Listen(IPAddress.Loopback, settings.GetValue("GrpcPort", 5081), listen =>
+    {
+        listen.Protocols = HttpProtocols.Http2;
+        if (tls.ServerCertificatePath is null)
+        {
+            return;
+        }
+
+        listen.UseHttps(X509Certificate2.CreateFromPemFile(tls.ServerCertificatePath, tls.ServerCertificateKeyPath), https =>
+        {
+            if (!tls.RequireClientCertificate)
+            {
+                return;
+            }
+
+            // Only client certificates issued by the given CA are let in.
+            var authority = X509Certificate2.CreateFromPemFile(tls.ClientCertificateAuthorityPath!);
+            https.ClientCertificateMode = ClientCertificateMode.RequireCertificate;
+            https.ClientCertificateValidation = (certificate, _, _) =>
+            {
+                using var chain = new X509Chain();
+                chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+                chain.ChainPolicy.CustomTrustStore.Add(authority);
+                chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                return chain.Build(certificate);
+            };
+        });
+    });
+});
+
+var app = builder.Build();
+app.Services.GetRequiredService<OpenTelemetryWorkflowInstrumentation>();
+app.Services.GetRequiredService<LocalActivityHost>().Register("annotate", (input, _) => Task.FromResult(
+    new JsonObject { ["annotated"] = JsonNode.Parse(input), ["inputLength"] = input.Length }.ToJsonString()));
+
+var lifecycle = app.Services.GetRequiredService<ChannelReader<LorrovexWorkflowOutboxMessage>>();
+_ = Task.Run(async () =>
+{
+    await foreach (var message in lifecycle.ReadAllAsync())
+    {
+        app.Logger.LogInformation("Lifecycle {EventType} instance {InstanceId}: {Payload}", message.EventType, message.InstanceId, message.Payload);
+    }
+});
+
+// Stand-in for the host's authentication, for trying the example only: the user comes from the
+// X-User, X-Roles (comma separated) and X-Tenant headers; no X-User header, no user.
+app.Use((context, next) =>
+{
+    var name = context.Request.Headers["X-User"].ToString();
+    if (name.Length > 0)
+    {
+        var claims = new List<Claim> { new(ClaimTypes.Name, name) };
+        claims.AddRange(context.Request.Headers["X-Roles"].ToString()
+            .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Select(role => new Claim(ClaimTypes.Role, role)));
+        var tenant = context.Request.Headers["X-Tenant"].ToString();
+        if (tenant.Length > 0)
+        {
+            claims.Add(new Claim("tenant", tenant));
+        }
+
+        context.User = new ClaimsPrincipal(new ClaimsIdentity(claims, "Header"));
+    }
+
+    return next(context);
+});
+app.UseAuthorization();
+
+// Starting instances is the host's part: the library has no start route.
+app.MapPost("/start/{workflowId}/{version:int}", async (
+    string workflowId,
+    int version,
+    HttpRequest request,
+    IWorkflowRuntime runtime,
+    IWorkflowTenantAccessor tenantAccessor,
+    ClaimsPrincipal user,
+    string? tenant,
+    CancellationToken cancellationToken) =>
+{
+    var tenantId = tenantAccessor.Resolve(user, tenant);
+    if (tenantId.IsError(out var error))
+    {
+        return Results.Json(new { error = error.Message, code = error.Code }, statusCode: StatusCodes.Status403Forbidden);
+    }
+
+    using var reader = new StreamReader(request.Body);
+    var input = await reader.ReadToEndAsync(cancellationToken);
+    var started = await runtime.StartAsync(tenantId.GetValue(), new WorkflowId(workflowId), version, input.Length == 0 ? null : input, cancellationToken);
+    return started.IsError(out error)
+        ? Results.Json(new { error = error.Message, code = error.Code }, statusCode: StatusCodes.Status400BadRequest)
+        : Results.Ok(new { instanceId = started.GetValue().Value });
+}).RequireAuthorization("WorkflowOperator");
+
+app.MapLorrovexWorkflowManagementEndpoints();
+app.MapGrpcActivityWorkerEndpoints();
+app.MapLorrovexWorkflowGrpc();
+app.Run();

@@ -1,0 +1,6 @@
+namespace BriveRel.AspNetCore;
+
+public sealed class LorrovexWorkflowTenantOptions
+{
+    public string ClaimType { get; set; } = "tenant";
+}

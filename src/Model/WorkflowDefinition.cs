@@ -1,0 +1,3 @@
+namespace BriveRel;
+
+public sealed record WorkflowDefinition(WorkflowMetadata Metadata, IReadOnlyList<WorkflowStep> Steps);

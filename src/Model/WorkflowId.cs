@@ -1,0 +1,3 @@
+namespace BriveRel;
+
+public readonly record struct WorkflowId(string Value);

@@ -1,0 +1,3 @@
+namespace BriveRel;
+
+public readonly record struct WorkflowInstanceId(string Value);

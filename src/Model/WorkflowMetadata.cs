@@ -1,0 +1,3 @@
+namespace BriveRel;
+
+public sealed record WorkflowMetadata(WorkflowId WorkflowId, int Version, TenantId TenantId);

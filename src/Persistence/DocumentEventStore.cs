@@ -1,0 +1,19 @@
+using Velreza.Result;
+
+namespace BriveRel.Persistence;
+
+/// <summary>Keys are "{tenant}/{instance}/{sequence}", the sequence zero-padded so they sort in order.</summary>
+public abstract class DocumentEventStore(IDocumentCollection<WorkflowEvent> events) : IEventStore
+{
+    public Task<Result> AppendAsync(WorkflowEvent workflowEvent, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(workflowEvent);
+        var instance = workflowEvent.Instance;
+        events.Upsert($"{instance.TenantId.Value}/{instance.InstanceId.Value}/{instance.Sequence:D19}", workflowEvent);
+        return Task.FromResult(Result.Success());
+    }
+
+    public Task<Result<IReadOnlyList<WorkflowEvent>>> ReadAsync(TenantId tenantId, WorkflowInstanceId instanceId, long afterSequence, CancellationToken cancellationToken) =>
+        Task.FromResult(Result.Success<IReadOnlyList<WorkflowEvent>>(
+            [.. events.List($"{tenantId.Value}/{instanceId.Value}/").Where(e => e.Instance.Sequence > afterSequence)]));
+}

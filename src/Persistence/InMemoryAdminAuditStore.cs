@@ -1,0 +1,3 @@
+namespace BriveRel.Persistence;
+
+public sealed class InMemoryAdminAuditStore() : DocumentAdminAuditStore(new InMemoryDocumentCollection<AdminAuditEvent>());

@@ -1,0 +1,3 @@
+namespace BriveRel.Persistence;
+
+public sealed class InMemoryDefinitionStore() : DocumentDefinitionStore(new InMemoryDocumentCollection<WorkflowDefinition>());

@@ -1,0 +1,3 @@
+namespace BriveRel.Persistence;
+
+public sealed class InMemoryEventStore() : DocumentEventStore(new InMemoryDocumentCollection<WorkflowEvent>());

@@ -1,0 +1,3 @@
+namespace BriveRel.Persistence;
+
+public sealed class InMemoryInstanceStore() : DocumentInstanceStore(new InMemoryDocumentCollection<WorkflowInstance>());

@@ -1,0 +1,3 @@
+namespace BriveRel.Persistence;
+
+public sealed class InMemoryTaskStore() : DocumentTaskStore(new InMemoryDocumentCollection<HumanTask>());

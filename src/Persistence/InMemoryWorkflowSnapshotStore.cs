@@ -1,0 +1,3 @@
+namespace BriveRel.Persistence;
+
+public sealed class InMemoryWorkflowSnapshotStore() : DocumentSnapshotStore(new InMemoryDocumentCollection<WorkflowInstance>());

@@ -1,0 +1,5 @@
+using LorrovexDb;
+
+namespace BriveRel.Persistence.LorrovexDb;
+
+public sealed class LorrovexDbWorkflowSnapshotStore(LorrovexLiveDatabase database) : DocumentSnapshotStore(new LiteDocumentCollection<WorkflowInstance>(database, "WorkflowSnapshot"));

@@ -1,0 +1,5 @@
+using LorrovexDocs;
+
+namespace BriveRel.Persistence.LorrovexDocs;
+
+public sealed class LorrovexDocsInstanceLockStore(ILorrovexDatabase database) : LiteInstanceLockStore(database, "mwf_locks");

@@ -1,0 +1,5 @@
+using LorrovexDocs;
+
+namespace BriveRel.Persistence.LorrovexDocs;
+
+public sealed class LorrovexDocsWorkflowSnapshotStore(ILorrovexDatabase database) : DocumentSnapshotStore(new LiteDocumentCollection<WorkflowInstance>(database, "mwf_snapshots"));

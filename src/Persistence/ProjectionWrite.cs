@@ -1,0 +1,3 @@
+namespace BriveRel.Persistence;
+
+public sealed record ProjectionWrite(WorkflowInstance Instance);

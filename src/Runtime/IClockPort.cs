@@ -1,0 +1,6 @@
+namespace BriveRel.Runtime;
+
+public interface IClockPort
+{
+    DateTimeOffset UtcNow { get; }
+}

@@ -1,0 +1,3 @@
+namespace BriveRel.Runtime;
+
+public sealed record InstanceStateChanged(TenantId TenantId, WorkflowInstanceId InstanceId, WorkflowInstanceStatus Status);

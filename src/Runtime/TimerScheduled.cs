@@ -1,0 +1,3 @@
+namespace BriveRel.Runtime;
+
+public sealed record TimerScheduled(TenantId TenantId, WorkflowInstanceId InstanceId, string StepId, DateTimeOffset DueAt);

@@ -1,0 +1,3 @@
+namespace BriveRel.AspNetCore;
+
+public sealed record SignalRequest(string SignalName, string? PayloadJson);
