@@ -1,11 +1,9 @@
-// Example host: the host's part around the workflow library (authentication, Kestrel, starting
-// instances) and no more.
+// Example host: the host's part around the workflow library (authentication, Kestrel, starting instances).
 using System.Net;
 using System.Security.Claims;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
 using System.Threading.Channels;
-using BriveRel;
 using BriveRel.Activities;
 using BriveRel.AspNetCore;
 using BriveRel.Runtime;
@@ -14,26 +12,19 @@ using Microsoft.AspNetCore.Server.Kestrel.Https;
 
 var builder = WebApplication.CreateBuilder(args);
 var settings = builder.Configuration.GetSection("Workflow");
-var persistence = settings["Persistence"] ?? "InMemory";
 var databasePath = settings["DatabasePath"] ?? "workflow.db";
-
 builder.Services.AddLorrovexWorkflow(workflow =>
 {
-    if (persistence == "LorrovexDocs")
+    _ = settings["Persistence"] switch
     {
-        workflow.UseLorrovexDocsPersistence(databasePath);
-    }
-    else if (persistence == "LorrovexDb")
-    {
-        workflow.UseLorrovexDbPersistence(databasePath);
-    }
-
+        "LorrovexDocs" => workflow.UseLorrovexDocsPersistence(databasePath),
+        "LorrovexDb" => workflow.UseLorrovexDbPersistence(databasePath),
+        _ => workflow,
+    };
     workflow.UseTimerWheel().UseOpenTelemetryInstrumentation();
 });
-builder.Services.AddLorrovexWorkflowAuthorization();
-builder.Services.AddLorrovexWorkflowGrpc();
-builder.Services.AddLorrovexWorkflowLifecycleOutbox();
-builder.Services.AddLorrovexWorkflowRoboticoOutbox();
+builder.Services.AddLorrovexWorkflowAuthorization().AddLorrovexWorkflowGrpc();
+builder.Services.AddLorrovexWorkflowLifecycleOutbox().AddLorrovexWorkflowRoboticoOutbox();
 
 var tls = LorrovexWorkflowGrpcTlsOptions.FromEnvironment();
 builder.WebHost.ConfigureKestrel(kestrel =>
@@ -42,44 +33,39 @@ builder.WebHost.ConfigureKestrel(kestrel =>
     kestrel.Listen(IPAddress.Loopback, settings.GetValue("GrpcPort", 5081), listen =>
     {
         listen.Protocols = HttpProtocols.Http2;
-        if (tls.ServerCertificatePath is null)
+        if (tls.ServerCertificatePath is not null)
         {
-            return;
+            listen.UseHttps(X509Certificate2.CreateFromPemFile(tls.ServerCertificatePath, tls.ServerCertificateKeyPath), https =>
+            {
+                if (tls.RequireClientCertificate)
+                {
+                    // Only client certificates issued by the given CA get in.
+                    var authority = X509Certificate2.CreateFromPemFile(tls.ClientCertificateAuthorityPath!);
+                    https.ClientCertificateMode = ClientCertificateMode.RequireCertificate;
+                    https.ClientCertificateValidation = (certificate, _, _) =>
+                    {
+                        using var chain = new X509Chain();
+                        chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+                        chain.ChainPolicy.CustomTrustStore.Add(authority);
+                        chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                        return chain.Build(certificate);
+                    };
+                }
+            });
         }
-
-        listen.UseHttps(X509Certificate2.CreateFromPemFile(tls.ServerCertificatePath, tls.ServerCertificateKeyPath), https =>
-        {
-            if (!tls.RequireClientCertificate)
-            {
-                return;
-            }
-
-            // Only client certificates issued by the given CA are let in.
-            var authority = X509Certificate2.CreateFromPemFile(tls.ClientCertificateAuthorityPath!);
-            https.ClientCertificateMode = ClientCertificateMode.RequireCertificate;
-            https.ClientCertificateValidation = (certificate, _, _) =>
-            {
-                using var chain = new X509Chain();
-                chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
-                chain.ChainPolicy.CustomTrustStore.Add(authority);
-                chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-                return chain.Build(certificate);
-            };
-        });
     });
 });
 
 var app = builder.Build();
 app.Services.GetRequiredService<OpenTelemetryWorkflowInstrumentation>();
-app.Services.GetRequiredService<LocalActivityHost>().Register("annotate", (input, _) => Task.FromResult(
-    new JsonObject { ["annotated"] = JsonNode.Parse(input), ["inputLength"] = input.Length }.ToJsonString()));
-
+app.Services.GetRequiredService<LocalActivityHost>().Register("annotate", (input, _) =>
+    Task.FromResult(new JsonObject { ["annotated"] = JsonNode.Parse(input), ["inputLength"] = input.Length }.ToJsonString()));
 var lifecycle = app.Services.GetRequiredService<ChannelReader<LorrovexWorkflowOutboxMessage>>();
 _ = Task.Run(async () =>
 {
     await foreach (var message in lifecycle.ReadAllAsync())
     {
-        app.Logger.LogInformation("Lifecycle {EventType} instance {InstanceId}: {Payload}", message.EventType, message.InstanceId, message.Payload);
+        app.Logger.LogInformation("Lifecycle {EventType} of {InstanceId}: {Payload}", message.EventType, message.InstanceId, message.Payload);
     }
 });
 
@@ -87,19 +73,13 @@ _ = Task.Run(async () =>
 // X-User, X-Roles (comma separated) and X-Tenant headers; no X-User header, no user.
 app.Use((context, next) =>
 {
-    var name = context.Request.Headers["X-User"].ToString();
-    if (name.Length > 0)
+    var headers = context.Request.Headers;
+    if (headers["X-User"].ToString() is { Length: > 0 } name)
     {
-        var claims = new List<Claim> { new(ClaimTypes.Name, name) };
-        claims.AddRange(context.Request.Headers["X-Roles"].ToString()
-            .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-            .Select(role => new Claim(ClaimTypes.Role, role)));
-        var tenant = context.Request.Headers["X-Tenant"].ToString();
-        if (tenant.Length > 0)
-        {
-            claims.Add(new Claim("tenant", tenant));
-        }
-
+        var claims = headers["X-Roles"].ToString().Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Select(role => new Claim(ClaimTypes.Role, role))
+            .Append(new Claim(ClaimTypes.Name, name))
+            .Append(new Claim("tenant", headers["X-Tenant"].ToString()));
         context.User = new ClaimsPrincipal(new ClaimsIdentity(claims, "Header"));
     }
 
@@ -109,24 +89,16 @@ app.UseAuthorization();
 
 // Starting instances is the host's part: the library has no start route.
 app.MapPost("/start/{workflowId}/{version:int}", async (
-    string workflowId,
-    int version,
-    HttpRequest request,
-    IWorkflowRuntime runtime,
-    IWorkflowTenantAccessor tenantAccessor,
-    ClaimsPrincipal user,
-    string? tenant,
-    CancellationToken cancellationToken) =>
+    string workflowId, int version, HttpRequest request, IWorkflowRuntime runtime, IWorkflowTenantAccessor tenants, ClaimsPrincipal user, string? tenant) =>
 {
-    var tenantId = tenantAccessor.Resolve(user, tenant);
+    var tenantId = tenants.Resolve(user, tenant);
     if (tenantId.IsError(out var error))
     {
         return Results.Json(new { error = error.Message, code = error.Code }, statusCode: StatusCodes.Status403Forbidden);
     }
 
-    using var reader = new StreamReader(request.Body);
-    var input = await reader.ReadToEndAsync(cancellationToken);
-    var started = await runtime.StartAsync(tenantId.GetValue(), new WorkflowId(workflowId), version, input.Length == 0 ? null : input, cancellationToken);
+    var input = await new StreamReader(request.Body).ReadToEndAsync();
+    var started = await runtime.StartAsync(tenantId.GetValue(), new(workflowId), version, input.Length == 0 ? null : input, default);
     return started.IsError(out error)
         ? Results.Json(new { error = error.Message, code = error.Code }, statusCode: StatusCodes.Status400BadRequest)
         : Results.Ok(new { instanceId = started.GetValue().Value });

@@ -7,22 +7,11 @@ using Velreza.Result.Errors;
 
 namespace BriveRel.Activities;
 
-/// <summary>Runs activities registered in this process: those the engine dispatches, and direct calls.</summary>
-public sealed class LocalActivityHost : BackgroundService
+public sealed class LocalActivityHost(ChannelReader<ActivityDispatchRequest> dispatch, WorkflowEngine engine) : BackgroundService
 {
-    private readonly ConcurrentDictionary<string, Func<string, CancellationToken, Task<string>>> _activities = new(StringComparer.Ordinal);
-    private readonly ChannelReader<ActivityDispatchRequest> _dispatch;
-    private readonly WorkflowEngine _engine;
+    private readonly ConcurrentDictionary<string, Func<string, CancellationToken, Task<string>>> _activities = new();
 
-    public LocalActivityHost(ChannelReader<ActivityDispatchRequest> dispatch, WorkflowEngine engine)
-    {
-        ArgumentNullException.ThrowIfNull(dispatch);
-        ArgumentNullException.ThrowIfNull(engine);
-        _dispatch = dispatch;
-        _engine = engine;
-    }
-
-    public IReadOnlyCollection<string> ActivityNames => _activities.Keys.Order(StringComparer.Ordinal).ToArray();
+    public IReadOnlyCollection<string> ActivityNames => [.. _activities.Keys.Order()];
 
     public void Register(string name, Func<string, CancellationToken, Task<string>> activity)
     {
@@ -33,7 +22,6 @@ public sealed class LocalActivityHost : BackgroundService
 
     public async Task<Result<string>> ExecuteActivityAsync(string name, string inputJson, CancellationToken cancellationToken)
     {
-        ArgumentNullException.ThrowIfNull(name);
         if (!_activities.TryGetValue(name, out var activity))
         {
             return Result.Error<string>(new SimpleError($"Activity '{name}' is not registered.", "MWF_ACTIVITY_NOT_FOUND"));
@@ -51,10 +39,10 @@ public sealed class LocalActivityHost : BackgroundService
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        await foreach (var request in _dispatch.ReadAllAsync(stoppingToken).ConfigureAwait(false))
+        await foreach (var request in dispatch.ReadAllAsync(stoppingToken).ConfigureAwait(false))
         {
             var outcome = await ExecuteActivityAsync(request.ActivityName, request.InputJson, stoppingToken).ConfigureAwait(false);
-            await _engine.CompleteActivityAsync(request.TenantId, request.InstanceId, request.StepId, outcome, stoppingToken).ConfigureAwait(false);
+            await engine.CompleteActivityAsync(request.TenantId, request.InstanceId, request.StepId, outcome, stoppingToken).ConfigureAwait(false);
         }
     }
 }

@@ -2,7 +2,7 @@ using Velreza.Result;
 
 namespace BriveRel.Persistence;
 
-/// <summary>Keys are "{tenant}/{ticks}/{id}", the time zero-padded so they sort oldest first.</summary>
+// The time is zero-padded so that keys sort oldest first.
 public abstract class DocumentAdminAuditStore(IDocumentCollection<AdminAuditEvent> audit) : IAdminAuditStore
 {
     public Task<Result> AppendAsync(AdminAuditEvent auditEvent, CancellationToken cancellationToken)

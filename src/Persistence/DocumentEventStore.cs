@@ -2,7 +2,7 @@ using Velreza.Result;
 
 namespace BriveRel.Persistence;
 
-/// <summary>Keys are "{tenant}/{instance}/{sequence}", the sequence zero-padded so they sort in order.</summary>
+// The sequence is zero-padded so that keys sort in order.
 public abstract class DocumentEventStore(IDocumentCollection<WorkflowEvent> events) : IEventStore
 {
     public Task<Result> AppendAsync(WorkflowEvent workflowEvent, CancellationToken cancellationToken)

@@ -3,14 +3,13 @@ using JsonSerializer = System.Text.Json.JsonSerializer;
 
 namespace BriveRel.Persistence;
 
-/// <summary>Keeps each document as its JSON under its key.</summary>
 public sealed class LiteDocumentCollection<T>(ILiteDatabase database, string name) : IDocumentCollection<T>
 {
     private readonly ILiteCollection<BsonDocument> _collection = database.GetCollection(name);
 
     public T? Find(string key) => _collection.FindById(key) is { } document ? Read(document) : default;
 
-    // StartsWith is a LIKE, where '_' and '%' are wildcards; the ordinal filter drops what they add.
+    // StartsWith is a LIKE, where '_' and '%' are wildcards.
     public IReadOnlyList<T> List(string keyPrefix) =>
         [.. _collection.Find(Query.StartsWith("_id", keyPrefix))
             .Where(document => document["_id"].AsString.StartsWith(keyPrefix, StringComparison.Ordinal))

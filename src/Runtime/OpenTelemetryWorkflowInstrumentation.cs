@@ -3,10 +3,7 @@ using BriveRel.Runtime.Internal;
 
 namespace BriveRel.Runtime;
 
-/// <summary>
-/// Counts instance state changes and human task lifecycle events on a Meter; a host's
-/// OpenTelemetry SDK listens to it by MeterName.
-/// </summary>
+// A host's OpenTelemetry SDK listens to this meter by MeterName; no OpenTelemetry package is needed here.
 public sealed class OpenTelemetryWorkflowInstrumentation : IDisposable
 {
     public const string MeterName = "BriveRel.Workflow";
@@ -17,24 +14,20 @@ public sealed class OpenTelemetryWorkflowInstrumentation : IDisposable
     public OpenTelemetryWorkflowInstrumentation(WorkflowObservables observables)
     {
         ArgumentNullException.ThrowIfNull(observables);
-        var stateChanges = _meter.CreateCounter<long>("mwf.instance.state_changes");
-        var taskEvents = _meter.CreateCounter<long>("mwf.human_task.lifecycle");
+        var states = _meter.CreateCounter<long>("mwf.instance.state_changes");
+        var tasks = _meter.CreateCounter<long>("mwf.human_task.lifecycle");
         _subscriptions =
         [
             observables.InstanceStateChanged.Subscribe(new ActionObserver<InstanceStateChanged>(
-                state => stateChanges.Add(1, new KeyValuePair<string, object?>("status", state.Status.ToString())))),
+                state => states.Add(1, new KeyValuePair<string, object?>("status", state.Status.ToString())))),
             observables.HumanTaskLifecycle.Subscribe(new ActionObserver<HumanTaskLifecycle>(
-                task => taskEvents.Add(1, new KeyValuePair<string, object?>("phase", task.Phase)))),
+                task => tasks.Add(1, new KeyValuePair<string, object?>("phase", task.Phase)))),
         ];
     }
 
     public void Dispose()
     {
-        foreach (var subscription in _subscriptions)
-        {
-            subscription.Dispose();
-        }
-
+        Array.ForEach(_subscriptions, subscription => subscription.Dispose());
         _meter.Dispose();
     }
 }

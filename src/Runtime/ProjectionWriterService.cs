@@ -4,25 +4,13 @@ using Microsoft.Extensions.Hosting;
 
 namespace BriveRel.Runtime;
 
-/// <summary>Saves each instance state the engine projects to the instance store, in order.</summary>
-public sealed class ProjectionWriterService : BackgroundService
+public sealed class ProjectionWriterService(ChannelReader<ProjectionWrite> reader, IInstanceStore instances) : BackgroundService
 {
-    private readonly ChannelReader<ProjectionWrite> _reader;
-    private readonly IInstanceStore _instances;
-
-    public ProjectionWriterService(ChannelReader<ProjectionWrite> reader, IInstanceStore instances)
-    {
-        ArgumentNullException.ThrowIfNull(reader);
-        ArgumentNullException.ThrowIfNull(instances);
-        _reader = reader;
-        _instances = instances;
-    }
-
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        await foreach (var write in _reader.ReadAllAsync(stoppingToken).ConfigureAwait(false))
+        await foreach (var write in reader.ReadAllAsync(stoppingToken).ConfigureAwait(false))
         {
-            await _instances.SaveAsync(write.Instance, stoppingToken).ConfigureAwait(false);
+            await instances.SaveAsync(write.Instance, stoppingToken).ConfigureAwait(false);
         }
     }
 }

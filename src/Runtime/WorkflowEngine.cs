@@ -8,63 +8,35 @@ using Velreza.Result.Errors;
 
 namespace BriveRel.Runtime;
 
-/// <summary>
-/// Runs instances as event-sourced state: every change holds the instance's execution lock and
-/// appends one event, whose instance is the state from then on.
-/// </summary>
-public sealed class WorkflowEngine : IWorkflowRuntime
+// Every change holds the instance's execution lock and appends one event, whose instance is the state from then on.
+public sealed class WorkflowEngine(
+    IEventStore events,
+    IWorkflowDefinitionStore definitions,
+    IInstanceStore instances,
+    IClockPort clock,
+    ChannelWriter<ActivityDispatchRequest> dispatch,
+    ITaskStore? tasks,
+    IWorkflowSnapshotStore? snapshots,
+    int snapshotInterval,
+    IInstanceExecutionLock executionLock,
+    ChannelWriter<ProjectionWrite> projections) : IWorkflowRuntime
 {
-    private readonly IEventStore _events;
-    private readonly IWorkflowDefinitionStore _definitions;
-    private readonly IInstanceStore _instances;
-    private readonly IClockPort _clock;
-    private readonly ChannelWriter<ActivityDispatchRequest> _dispatch;
-    private readonly ITaskStore? _tasks;
-    private readonly IWorkflowSnapshotStore? _snapshots;
-    private readonly int _snapshotInterval;
-    private readonly IInstanceExecutionLock _lock;
-    private readonly ChannelWriter<ProjectionWrite> _projections;
-
-    public WorkflowEngine(
-        IEventStore events,
-        IWorkflowDefinitionStore definitions,
-        IInstanceStore instances,
-        IClockPort clock,
-        ChannelWriter<ActivityDispatchRequest> dispatch,
-        ITaskStore? tasks,
-        IWorkflowSnapshotStore? snapshots,
-        int snapshotInterval,
-        IInstanceExecutionLock executionLock,
-        ChannelWriter<ProjectionWrite> projections)
-    {
-        ArgumentNullException.ThrowIfNull(events);
-        ArgumentNullException.ThrowIfNull(definitions);
-        ArgumentNullException.ThrowIfNull(instances);
-        ArgumentNullException.ThrowIfNull(clock);
-        ArgumentNullException.ThrowIfNull(dispatch);
-        ArgumentOutOfRangeException.ThrowIfNegativeOrZero(snapshotInterval);
-        ArgumentNullException.ThrowIfNull(executionLock);
-        ArgumentNullException.ThrowIfNull(projections);
-        (_events, _definitions, _instances, _clock, _dispatch) = (events, definitions, instances, clock, dispatch);
-        (_tasks, _snapshots, _snapshotInterval, _lock, _projections) = (tasks, snapshots, snapshotInterval, executionLock, projections);
-    }
-
     public WorkflowObservables Observables { get; } = new();
 
     public async Task<Result<WorkflowInstanceId>> StartAsync(TenantId tenantId, WorkflowId workflowId, int version, string? inputJson, CancellationToken cancellationToken)
     {
-        var definition = await _definitions.LoadAsync(tenantId, workflowId, version, cancellationToken).ConfigureAwait(false);
+        var definition = await definitions.LoadAsync(tenantId, workflowId, version, cancellationToken).ConfigureAwait(false);
         if (definition.IsError(out var error))
         {
             return Result.Error<WorkflowInstanceId>(error);
         }
 
         var instance = new WorkflowInstance(tenantId, new WorkflowInstanceId(Guid.NewGuid().ToString("N")), workflowId, version,
-            WorkflowInstanceStatus.Running, 0, inputJson ?? "{}", 0, _clock.UtcNow);
-        await using (await _lock.AcquireAsync(tenantId, instance.InstanceId, cancellationToken).ConfigureAwait(false))
+            WorkflowInstanceStatus.Running, 0, inputJson ?? "{}", 0, clock.UtcNow);
+        await using (await executionLock.AcquireAsync(tenantId, instance.InstanceId, cancellationToken).ConfigureAwait(false))
         {
             // Saved at once, so the instance is listed before its first projection lands.
-            var saved = await _instances.SaveAsync(instance, cancellationToken).ConfigureAwait(false);
+            var saved = await instances.SaveAsync(instance, cancellationToken).ConfigureAwait(false);
             if (saved.IsError(out error))
             {
                 return Result.Error<WorkflowInstanceId>(error);
@@ -114,7 +86,6 @@ public sealed class WorkflowEngine : IWorkflowRuntime
             return applied.IsError(out var error) ? Result.Error<HumanTask>(error) : Result.Success(completed);
         }, cancellationToken).ConfigureAwait(false);
 
-    /// <summary>An activity's outcome: its output becomes the data, a failure fails the instance.</summary>
     internal Task<Result> CompleteActivityAsync(TenantId tenantId, WorkflowInstanceId instanceId, string stepId, Result<string> outcome, CancellationToken cancellationToken) =>
         ChangeAsync(tenantId, instanceId, async (definition, instance) => outcome.IsError(out _)
             ? await RecordAsync(instance with { Status = WorkflowInstanceStatus.Failed }, "Failed", stepId, cancellationToken).ConfigureAwait(false)
@@ -123,7 +94,6 @@ public sealed class WorkflowEngine : IWorkflowRuntime
     internal Task<Result> FireTimerAsync(TenantId tenantId, WorkflowInstanceId instanceId, CancellationToken cancellationToken) =>
         ChangeAsync(tenantId, instanceId, (definition, instance) => CompleteStepAsync(definition, instance, null, cancellationToken), cancellationToken);
 
-    /// <summary>Escalates a task once; a completed or already escalated task stays as it is.</summary>
     internal Task<Result<HumanTask>> EscalateHumanTaskAsync(TenantId tenantId, string taskId, CancellationToken cancellationToken) =>
         ChangeTaskAsync(tenantId, taskId, task => task.Status == HumanTaskStatus.Completed || task.Escalated
             ? Task.FromResult(Result.Success(task))
@@ -135,7 +105,7 @@ public sealed class WorkflowEngine : IWorkflowRuntime
 
     private async Task<Result> ChangeAsync(TenantId tenantId, WorkflowInstanceId instanceId, Func<WorkflowDefinition, WorkflowInstance, Task<Result>> change, CancellationToken cancellationToken)
     {
-        await using (await _lock.AcquireAsync(tenantId, instanceId, cancellationToken).ConfigureAwait(false))
+        await using (await executionLock.AcquireAsync(tenantId, instanceId, cancellationToken).ConfigureAwait(false))
         {
             return await ApplyAsync(tenantId, instanceId, change, cancellationToken).ConfigureAwait(false);
         }
@@ -156,7 +126,7 @@ public sealed class WorkflowEngine : IWorkflowRuntime
             return await Fail($"Instance '{instanceId.Value}' is {instance.Status}.", "MWF_INSTANCE_NOT_RUNNING").ConfigureAwait(false);
         }
 
-        var definition = await _definitions.LoadAsync(tenantId, instance.WorkflowId, instance.Version, cancellationToken).ConfigureAwait(false);
+        var definition = await definitions.LoadAsync(tenantId, instance.WorkflowId, instance.Version, cancellationToken).ConfigureAwait(false);
         return definition.IsError(out error) ? Result.Error(error) : await change(definition.GetValue(), instance).ConfigureAwait(false);
     }
 
@@ -169,7 +139,7 @@ public sealed class WorkflowEngine : IWorkflowRuntime
             return loaded;
         }
 
-        await using (await _lock.AcquireAsync(tenantId, loaded.GetValue().InstanceId, cancellationToken).ConfigureAwait(false))
+        await using (await executionLock.AcquireAsync(tenantId, loaded.GetValue().InstanceId, cancellationToken).ConfigureAwait(false))
         {
             loaded = await LoadTaskAsync(tenantId, taskId, cancellationToken).ConfigureAwait(false);
             return loaded.IsError(out error) ? loaded : await change(loaded.GetValue()).ConfigureAwait(false);
@@ -179,14 +149,14 @@ public sealed class WorkflowEngine : IWorkflowRuntime
     /// <summary>The latest snapshot, then the events after it; the last one read is the state.</summary>
     private async Task<Result<WorkflowInstance>> LoadInstanceAsync(TenantId tenantId, WorkflowInstanceId instanceId, CancellationToken cancellationToken)
     {
-        var snapshot = _snapshots is null ? null : await _snapshots.LoadAsync(tenantId, instanceId, cancellationToken).ConfigureAwait(false);
+        var snapshot = snapshots is null ? null : await snapshots.LoadAsync(tenantId, instanceId, cancellationToken).ConfigureAwait(false);
         if (snapshot is not null && snapshot.IsError(out var error))
         {
             return Result.Error<WorkflowInstance>(error);
         }
 
         var state = snapshot?.GetValue();
-        var read = await _events.ReadAsync(tenantId, instanceId, state?.Sequence ?? 0, cancellationToken).ConfigureAwait(false);
+        var read = await events.ReadAsync(tenantId, instanceId, state?.Sequence ?? 0, cancellationToken).ConfigureAwait(false);
         if (read.IsError(out error))
         {
             return Result.Error<WorkflowInstance>(error);
@@ -200,15 +170,15 @@ public sealed class WorkflowEngine : IWorkflowRuntime
 
     private async Task<Result<WorkflowInstance>> RecordAsync(WorkflowInstance instance, string type, string? stepId, CancellationToken cancellationToken)
     {
-        var now = _clock.UtcNow;
+        var now = clock.UtcNow;
         var next = instance with { Sequence = instance.Sequence + 1, UpdatedAt = now };
-        var written = await _events.AppendAsync(new WorkflowEvent(next, type, stepId, now), cancellationToken).ConfigureAwait(false);
-        if (!written.IsError(out _) && _snapshots is not null && next.Sequence % _snapshotInterval == 0)
+        var written = await events.AppendAsync(new WorkflowEvent(next, type, stepId, now), cancellationToken).ConfigureAwait(false);
+        if (!written.IsError(out _) && snapshots is not null && next.Sequence % snapshotInterval == 0)
         {
-            written = await _snapshots.SaveAsync(next, cancellationToken).ConfigureAwait(false);
+            written = await snapshots.SaveAsync(next, cancellationToken).ConfigureAwait(false);
         }
 
-        if (written.IsError(out var error) || BoundedChannelWrite.WriteObserved(_projections, new ProjectionWrite(next)).IsError(out error))
+        if (written.IsError(out var error) || BoundedChannelWrite.WriteObserved(projections, new ProjectionWrite(next)).IsError(out error))
         {
             return Result.Error<WorkflowInstance>(error);
         }
@@ -237,12 +207,12 @@ public sealed class WorkflowEngine : IWorkflowRuntime
         }
 
         var step = definition.Steps[instance.StepIndex];
-        var now = _clock.UtcNow;
+        var now = clock.UtcNow;
         switch (step.Kind)
         {
             case WorkflowStepKind.Activity:
                 return BoundedChannelWrite.WriteObserved(
-                    _dispatch, new ActivityDispatchRequest(instance.TenantId, instance.InstanceId, step.Id, step.Name, instance.DataJson));
+                    dispatch, new ActivityDispatchRequest(instance.TenantId, instance.InstanceId, step.Id, step.Name, instance.DataJson));
             case WorkflowStepKind.HumanTask:
                 return await SaveTaskAsync(
                     new HumanTask(instance.TenantId, Guid.NewGuid().ToString("N"), instance.InstanceId, step.Id, step.Name,
@@ -259,18 +229,18 @@ public sealed class WorkflowEngine : IWorkflowRuntime
     }
 
     private async Task<Result<HumanTask>> LoadTaskAsync(TenantId tenantId, string taskId, CancellationToken cancellationToken) =>
-        _tasks is null
+        tasks is null
             ? await Fail<HumanTask>("Human tasks need a task store.", "MWF_TASK_STORE_MISSING").ConfigureAwait(false)
-            : await _tasks.LoadAsync(tenantId, taskId, cancellationToken).ConfigureAwait(false);
+            : await tasks.LoadAsync(tenantId, taskId, cancellationToken).ConfigureAwait(false);
 
     private async Task<Result<HumanTask>> SaveTaskAsync(HumanTask task, string phase, CancellationToken cancellationToken)
     {
-        if (_tasks is null)
+        if (tasks is null)
         {
             return await Fail<HumanTask>("Human tasks need a task store.", "MWF_TASK_STORE_MISSING").ConfigureAwait(false);
         }
 
-        var saved = await _tasks.SaveAsync(task, cancellationToken).ConfigureAwait(false);
+        var saved = await tasks.SaveAsync(task, cancellationToken).ConfigureAwait(false);
         if (saved.IsError(out var error))
         {
             return Result.Error<HumanTask>(error);

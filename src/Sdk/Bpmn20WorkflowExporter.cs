@@ -4,55 +4,48 @@ using Velreza.Result;
 
 namespace BriveRel.Sdk.CSharp;
 
+// startEvent, one node per step linked by sequenceFlows, endEvent; the version and a user task's SLA are extension attributes.
 public static class Bpmn20WorkflowExporter
 {
-    internal const string BpmnNs = "http://www.omg.org/spec/BPMN/20100524/MODEL";
-    internal const string MwfNs = "urn:briverel:bpmn";
+    internal static readonly XNamespace Bpmn = "http://www.omg.org/spec/BPMN/20100524/MODEL";
+    internal static readonly XNamespace Mwf = "urn:briverel:bpmn";
 
     public static Result<string> Export(WorkflowDefinition definition)
     {
         ArgumentNullException.ThrowIfNull(definition);
-        XNamespace b = BpmnNs, m = MwfNs;
-        var steps = definition.Steps;
-        // Generated ids get a prefix no step id starts with: BPMN ids are unique per document.
-        var p = "mwf_";
-        while (steps.Any(s => s.Id.StartsWith(p, StringComparison.Ordinal))) p = "_" + p;
-        var nodeIds = steps.Select(s => s.Id).Prepend(p + "start").Append(p + "end").ToList();
+        // Start, end and flow ids take a prefix that no step id starts with, so ids stay unique.
+        var prefix = "mwf_";
+        while (definition.Steps.Any(step => step.Id.StartsWith(prefix, StringComparison.Ordinal)))
+        {
+            prefix = "_" + prefix;
+        }
 
-        var process = new XElement(b + "process",
+        var ids = definition.Steps.Select(step => step.Id).Prepend(prefix + "start").Append(prefix + "end").ToList();
+        var process = new XElement(
+            Bpmn + "process",
             new XAttribute("id", definition.Metadata.WorkflowId.Value),
-            new XAttribute(m + "version", definition.Metadata.Version),
-            new XAttribute("isExecutable", "true"),
-            new XElement(b + "startEvent", new XAttribute("id", nodeIds[0])),
-            steps.Select(s => Node(b, m, s)),
-            new XElement(b + "endEvent", new XAttribute("id", nodeIds[^1])),
-            nodeIds.Skip(1).Select((target, i) => new XElement(b + "sequenceFlow",
-                new XAttribute("id", $"{p}flow{i + 1}"),
-                new XAttribute("sourceRef", nodeIds[i]),
+            new XAttribute(Mwf + "version", definition.Metadata.Version),
+            new XElement(Bpmn + "startEvent", new XAttribute("id", ids[0])),
+            definition.Steps.Select(ToNode),
+            new XElement(Bpmn + "endEvent", new XAttribute("id", ids[^1])),
+            ids.Skip(1).Select((target, i) => new XElement(
+                Bpmn + "sequenceFlow",
+                new XAttribute("id", $"{prefix}flow{i}"),
+                new XAttribute("sourceRef", ids[i]),
                 new XAttribute("targetRef", target))));
-
-        var root = new XElement(b + "definitions",
-            new XAttribute("xmlns", BpmnNs),
-            new XAttribute(XNamespace.Xmlns + "mwf", MwfNs),
-            new XAttribute("targetNamespace", MwfNs),
-            process);
-        return Result.Success(root.ToString());
+        return Result.Success(new XElement(Bpmn + "definitions", new XAttribute(XNamespace.Xmlns + "mwf", Mwf), process).ToString());
     }
 
-    private static XElement Node(XNamespace b, XNamespace m, WorkflowStep s)
+    private static XElement ToNode(WorkflowStep step)
     {
-        var duration = s.Duration is { } d ? XmlConvert.ToString(d) : null;
-        (string name, XElement? child) = s.Kind switch
+        var duration = step.Duration is { } value ? XmlConvert.ToString(value) : null;
+        var (name, content) = step.Kind switch
         {
             WorkflowStepKind.Activity => ("serviceTask", null),
-            WorkflowStepKind.HumanTask => ("userTask", null),
-            WorkflowStepKind.Signal => ("intermediateCatchEvent", new XElement(b + "signalEventDefinition")),
-            WorkflowStepKind.Timer => ("intermediateCatchEvent", new XElement(b + "timerEventDefinition",
-                duration is null ? null : new XElement(b + "timeDuration", duration))),
-            _ => throw new ArgumentOutOfRangeException(nameof(s), s.Kind, "Unknown step kind."),
+            WorkflowStepKind.HumanTask => ("userTask", duration is null ? null : new XAttribute(Mwf + "sla", duration)),
+            WorkflowStepKind.Signal => ("intermediateCatchEvent", new XElement(Bpmn + "signalEventDefinition")),
+            _ => ("intermediateCatchEvent", (object?)new XElement(Bpmn + "timerEventDefinition", duration is null ? null : new XElement(Bpmn + "timeDuration", duration))),
         };
-        // The SLA attribute goes on any non-timer step that has a Duration, so every Duration round-trips.
-        var sla = s.Kind != WorkflowStepKind.Timer && duration is not null ? new XAttribute(m + "sla", duration) : null;
-        return new XElement(b + name, new XAttribute("id", s.Id), new XAttribute("name", s.Name), sla, child);
+        return new XElement(Bpmn + name, new XAttribute("id", step.Id), new XAttribute("name", step.Name), content);
     }
 }

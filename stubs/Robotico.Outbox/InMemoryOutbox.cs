@@ -1,4 +1,4 @@
-// Stand-in for the Robotico.Outbox library: an outbox that keeps committed messages in memory.
+// Stand-in for the Robotico.Outbox library: keeps committed messages in memory.
 namespace Robotico.Outbox.InMemory;
 
 public sealed class InMemoryOutbox() : OutboxBase(null)

@@ -10,9 +10,7 @@ public abstract class OutboxBase(JsonSerializerOptions? options) : IOutbox
     public Task EnqueueAsync<TMessage>(TMessage message, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(message);
-        cancellationToken.ThrowIfCancellationRequested();
-        var type = message.GetType();
-        var entry = new OutboxEntry(type.FullName ?? type.Name, JsonSerializer.Serialize(message, type, options));
+        var entry = new OutboxEntry(message.GetType().FullName!, JsonSerializer.Serialize(message, message.GetType(), options));
         lock (_pending)
         {
             _pending.Add(entry);
@@ -23,10 +21,8 @@ public abstract class OutboxBase(JsonSerializerOptions? options) : IOutbox
 
     public Task CommitAsync(CancellationToken cancellationToken)
     {
-        cancellationToken.ThrowIfCancellationRequested();
         lock (_pending)
         {
-            // Cleared only after a successful write, so a failed commit can be retried.
             Write(_pending);
             _pending.Clear();
         }

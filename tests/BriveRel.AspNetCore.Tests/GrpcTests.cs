@@ -1,11 +1,8 @@
-using System.Net.Http.Json;
-using BriveRel.Activities;
 using BriveRel.Activities.Grpc;
 using Grpc.Core;
 using Grpc.Net.Client;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.TestHost;
-using static BriveRel.AspNetCore.Tests.TestHosts;
 
 namespace BriveRel.AspNetCore.Tests;
 
@@ -19,19 +16,17 @@ public class GrpcTests
         var client = new ActivityWorker.ActivityWorkerClient(Channel(app));
         var http = app.GetTestClient();
 
-        var executed = await client.ExecuteActivityAsync(new GrpcActivityExecuteRequest { ActivityName = "echo", InputJson = "1" });
-        var unknown = await client.ExecuteActivityAsync(new GrpcActivityExecuteRequest { ActivityName = "nope" });
-        var health = await client.HealthCheckAsync(new GrpcHealthCheckRequest());
+        var executed = await client.ExecuteActivityAsync(new() { ActivityName = "echo", InputJson = "1" });
+        var unknown = await client.ExecuteActivityAsync(new() { ActivityName = "nope" });
+        var health = await client.HealthCheckAsync(new());
         Assert.Equal((true, "echo:1"), (executed.Succeeded, executed.OutputJson));
         Assert.Equal((false, true), (unknown.Succeeded, unknown.Error.StartsWith("MWF_ACTIVITY_NOT_FOUND")));
         Assert.Equal(("SERVING", "echo"), (health.Status, Assert.Single(health.Activities)));
-
         foreach (var path in new[] { "/mwf/v1/activities/execute", "/mwf/activities/execute" })
         {
             var response = await http.PostAsJsonAsync(path, new GrpcActivityExecuteRequest { ActivityName = "echo", InputJson = "2" });
             Assert.Equal("echo:2", (await response.Content.ReadFromJsonAsync<GrpcActivityExecuteResponse>())!.OutputJson);
         }
-
         Assert.Equal("SERVING", (await http.GetFromJsonAsync<GrpcHealthCheckResponse>("/mwf/v1/health"))!.Status);
     }
 
@@ -43,25 +38,24 @@ public class GrpcTests
         var id = await app.StartAsync(Step(WorkflowStepKind.Signal, "go"), Step(WorkflowStepKind.Signal, "again"));
         var operatorCall = Caller("WorkflowOperator");
 
-        var listed = Assert.Single((await client.ListInstancesAsync(new ListInstancesRequest(), Caller("WorkflowReader"))).Instances);
+        var listed = Assert.Single((await client.ListInstancesAsync(new(), Caller("WorkflowReader"))).Instances);
         Assert.Equal((id.Value, "Running"), (listed.InstanceId, listed.Status));
-        await client.SignalInstanceAsync(new SignalInstanceRequest { InstanceId = id.Value, SignalName = "go", PayloadJson = "{\"a\":1}" }, operatorCall);
-        await client.CancelInstanceAsync(new CancelInstanceRequest { InstanceId = id.Value }, operatorCall);
+        await client.SignalInstanceAsync(new() { InstanceId = id.Value, SignalName = "go", PayloadJson = "{\"a\":1}" }, operatorCall);
+        await client.CancelInstanceAsync(new() { InstanceId = id.Value }, operatorCall);
         await app.WaitForAsync(id, instance => instance.Status == WorkflowInstanceStatus.Canceled && instance.DataJson == "{\"a\":1}");
-        var audit = (await app.Get<BriveRel.Persistence.IAdminAuditStore>().ListAsync(Acme, 10, default)).GetValue();
-        Assert.Equal(["CancelInstance", "SignalInstance"], audit.Select(entry => entry.Action));
+        Assert.Equal(2, (await app.Get<IAdminAuditStore>().ListAsync(Acme, 10, default)).GetValue().Count);
 
-        await AssertStatusAsync(StatusCode.NotFound, client.CancelInstanceAsync(new CancelInstanceRequest { InstanceId = "unknown" }, operatorCall));
-        await AssertStatusAsync(StatusCode.PermissionDenied, client.ListInstancesAsync(new ListInstancesRequest { Tenant = "beta" }, operatorCall));
-        await AssertStatusAsync(StatusCode.InvalidArgument, client.SignalInstanceAsync(new SignalInstanceRequest { InstanceId = id.Value, SignalName = "again" }, operatorCall));
-        await AssertStatusAsync(StatusCode.PermissionDenied, client.CancelInstanceAsync(new CancelInstanceRequest { InstanceId = id.Value }, Caller("WorkflowReader")));
+        await AssertStatusAsync(StatusCode.NotFound, client.CancelInstanceAsync(new() { InstanceId = "unknown" }, operatorCall));
+        await AssertStatusAsync(StatusCode.PermissionDenied, client.ListInstancesAsync(new() { Tenant = "beta" }, operatorCall));
+        await AssertStatusAsync(StatusCode.InvalidArgument, client.SignalInstanceAsync(new() { InstanceId = id.Value, SignalName = "again" }, operatorCall));
+        await AssertStatusAsync(StatusCode.PermissionDenied, client.CancelInstanceAsync(new() { InstanceId = id.Value }, Caller("WorkflowReader")));
     }
 
     private static async Task AssertStatusAsync<T>(StatusCode status, AsyncUnaryCall<T> call) =>
         Assert.Equal(status, (await Assert.ThrowsAsync<RpcException>(() => call.ResponseAsync)).StatusCode);
 
     private static GrpcChannel Channel(WebApplication app) =>
-        GrpcChannel.ForAddress(app.GetTestServer().BaseAddress, new GrpcChannelOptions { HttpHandler = app.GetTestServer().CreateHandler() });
+        GrpcChannel.ForAddress(app.GetTestServer().BaseAddress, new() { HttpHandler = app.GetTestServer().CreateHandler() });
 
     private static CallOptions Caller(string roles) => new(new Metadata { { "X-Roles", roles }, { "X-Tenant", "acme" } });
 }

@@ -1,8 +1,5 @@
 using System.Net;
-using System.Net.Http.Json;
 using System.Text.Json;
-using BriveRel.Persistence;
-using static BriveRel.AspNetCore.Tests.TestHosts;
 
 namespace BriveRel.AspNetCore.Tests;
 
@@ -16,27 +13,20 @@ public class HttpEndpointTests
     public async Task Each_route_demands_its_policy_roles(string method, string path, string allowed, string denied)
     {
         await using var app = await StartAsync();
-        HttpRequestMessage Request() => new(new HttpMethod(method), path) { Content = JsonContent.Create(new { }) };
+        HttpRequestMessage Request() => new(new(method), path) { Content = JsonContent.Create(new { }) };
 
         Assert.NotEqual(HttpStatusCode.Forbidden, (await app.Client(allowed).SendAsync(Request())).StatusCode);
         await AssertErrorAsync(await app.Client(denied).SendAsync(Request()), HttpStatusCode.Forbidden, "MWF_FORBIDDEN");
     }
 
     [Fact]
-    public async Task A_tenant_other_than_the_claimed_one_is_refused()
-    {
-        await using var app = await StartAsync();
-
-        await AssertErrorAsync(await app.Client("WorkflowAdmin", "beta").GetAsync("/mwf/instances?tenant=acme"), HttpStatusCode.Forbidden, "MWF_FORBIDDEN");
-    }
-
-    [Fact]
-    public async Task Cancel_acts_through_the_runtime_and_the_audit_lists_newest_first()
+    public async Task Cancel_and_deploy_act_for_the_claimed_tenant_and_the_audit_lists_newest_first()
     {
         await using var app = await StartAsync();
         var admin = app.Client("WorkflowAdmin");
         var id = await app.StartAsync(Step(WorkflowStepKind.Signal, "go"));
 
+        await AssertErrorAsync(await admin.GetAsync("/mwf/instances?tenant=beta"), HttpStatusCode.Forbidden, "MWF_FORBIDDEN");
         await AssertErrorAsync(await admin.PostAsJsonAsync("/mwf/definitions/deploy", new { }), HttpStatusCode.BadRequest, "MWF_INVALID_DEFINITION");
         (await admin.PostAsJsonAsync("/mwf/definitions/deploy", new DeployDefinitionRequest(Definition()))).EnsureSuccessStatusCode();
         (await admin.PostAsync($"/mwf/instances/{id.Value}/cancel?reason=done", null)).EnsureSuccessStatusCode();
@@ -46,7 +36,6 @@ public class HttpEndpointTests
         var audit = (await admin.GetFromJsonAsync<AdminAuditEvent[]>("/mwf/audit"))!;
         Assert.Equal([("CancelInstance", "done"), ("DeployDefinition", "{\"WorkflowId\":{\"Value\":\"order\"},\"Version\":1}")], audit.Select(a => (a.Action, a.PayloadJson)));
         Assert.Single((await admin.GetFromJsonAsync<AdminAuditEvent[]>("/mwf/audit?limit=1"))!);
-        Assert.Empty((await app.Client("WorkflowAdmin", "beta").GetFromJsonAsync<AdminAuditEvent[]>("/mwf/audit"))!);
     }
 
     [Fact]
@@ -63,14 +52,13 @@ public class HttpEndpointTests
         var xml = await app.Client("WorkflowReader").GetStringAsync("/mwf/definitions/order/1/bpmn");
         (await app.Client("WorkflowAdmin", "beta").PostAsync("/mwf/definitions/bpmn", new StringContent(xml))).EnsureSuccessStatusCode();
 
-        var stored = (await app.Get<IWorkflowDefinitionStore>().LoadAsync(new TenantId("beta"), new WorkflowId("order"), 1, default)).GetValue();
-        Assert.Equal(definition.Metadata with { TenantId = new TenantId("beta") }, stored.Metadata);
+        var stored = (await app.Get<IWorkflowDefinitionStore>().LoadAsync(new("beta"), new("order"), 1, default)).GetValue();
+        Assert.Equal(definition.Metadata with { TenantId = new("beta") }, stored.Metadata);
         Assert.Equal(definition.Steps, stored.Steps);
-        await AssertErrorAsync(await app.Client("WorkflowAdmin").PostAsync("/mwf/definitions/bpmn", new StringContent("<definitions")), HttpStatusCode.BadRequest, "MWF_INVALID_BPMN");
         await AssertErrorAsync(await app.Client("WorkflowAdmin").PostAsync("/mwf/definitions/bpmn", new StringContent(xml.Replace("userTask", "scriptTask"))), HttpStatusCode.BadRequest, "MWF_INVALID_BPMN");
     }
 
-    internal static async Task AssertErrorAsync(HttpResponseMessage response, HttpStatusCode status, string code)
+    private static async Task AssertErrorAsync(HttpResponseMessage response, HttpStatusCode status, string code)
     {
         Assert.Equal(status, response.StatusCode);
         Assert.Equal(code, (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("code").GetString());

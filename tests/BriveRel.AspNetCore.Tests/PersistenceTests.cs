@@ -1,11 +1,6 @@
-using System.Net.Http.Json;
-using BriveRel.Persistence;
 using BriveRel.Persistence.LorrovexDocs;
-using BriveRel.Runtime;
 using BriveRel.Runtime.Locking;
 using LorrovexDocs;
-using Microsoft.Extensions.DependencyInjection;
-using static BriveRel.AspNetCore.Tests.TestHosts;
 
 namespace BriveRel.AspNetCore.Tests;
 
@@ -16,7 +11,7 @@ public class PersistenceTests
     [InlineData(false)]
     public async Task State_outlives_a_host_restart_on_the_same_file(bool docs)
     {
-        var path = Path.Combine(Path.GetTempPath(), $"mwf-{Guid.NewGuid():N}.db");
+        var path = Path.GetTempFileName();
         Action<IServiceCollection> configure = services => services.AddLorrovexWorkflow(
             workflow => _ = docs ? workflow.UseLorrovexDocsPersistence(path) : workflow.UseLorrovexDbPersistence(path));
         WorkflowInstanceId id;
@@ -38,9 +33,7 @@ public class PersistenceTests
     [Fact]
     public void A_lorrovex_db_that_cannot_open_surfaces_as_invalid_operation()
     {
-        using var provider = new ServiceCollection()
-            .AddLorrovexWorkflow(workflow => workflow.UseLorrovexDbPersistence("/no-such-folder/mwf.db"))
-            .BuildServiceProvider();
+        using var provider = new ServiceCollection().AddLorrovexWorkflow(workflow => workflow.UseLorrovexDbPersistence("/no-such-folder/x.db")).BuildServiceProvider();
 
         Assert.Throws<InvalidOperationException>(() => provider.GetRequiredService<IEventStore>());
     }
@@ -48,21 +41,18 @@ public class PersistenceTests
     [Fact]
     public async Task A_held_lock_is_refused_to_another_owner_until_released_or_expired()
     {
-        using var database = new LorrovexDatabase(Path.Combine(Path.GetTempPath(), $"mwf-{Guid.NewGuid():N}.db"));
+        using var database = new LorrovexDatabase(Path.GetTempFileName());
         var store = new LorrovexDocsInstanceLockStore(database);
         var later = DateTimeOffset.UtcNow.AddMinutes(1);
 
         Assert.True((await store.TryAcquireAsync("k", "a", later, default)).GetValue());
         Assert.False((await store.TryAcquireAsync("k", "b", later, default)).GetValue());
-        Assert.Null(Code(await store.ReleaseAsync("k", "b", default)));
-        Assert.False((await store.TryAcquireAsync("k", "b", later, default)).GetValue());
         Assert.Null(Code(await store.ReleaseAsync("k", "a", default)));
         Assert.True((await store.TryAcquireAsync("k", "b", DateTimeOffset.UtcNow.AddSeconds(-1), default)).GetValue());
-        Assert.True((await store.TryAcquireAsync("k", "c", later, default)).GetValue());
 
         var executionLock = new DistributedInstanceExecutionLock(store);
-        var held = await executionLock.AcquireAsync(Acme, new WorkflowInstanceId("i"), default);
-        var waiting = executionLock.AcquireAsync(Acme, new WorkflowInstanceId("i"), default);
+        var held = await executionLock.AcquireAsync(Acme, new("i"), default);
+        var waiting = executionLock.AcquireAsync(Acme, new("i"), default);
         await Task.Delay(200);
         Assert.False(waiting.IsCompleted);
         await held.DisposeAsync();

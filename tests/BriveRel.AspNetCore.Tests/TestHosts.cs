@@ -1,15 +1,11 @@
 using System.Security.Claims;
-using BriveRel.Persistence;
-using BriveRel.Runtime;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.TestHost;
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
 namespace BriveRel.AspNetCore.Tests;
 
-/// <summary>A host as an application builds it, on a TestServer, with a clock the test moves.</summary>
 internal static class TestHosts
 {
     internal static readonly TenantId Acme = new("acme");
@@ -23,13 +19,12 @@ internal static class TestHosts
         (configure ?? (services => services.AddLorrovexWorkflow()))(builder.Services);
         builder.Services.AddLorrovexWorkflowAuthorization().AddLorrovexWorkflowGrpc();
         var app = builder.Build();
-        // Stands in for the host's authentication: the user comes from the X-User, X-Roles and X-Tenant headers.
+        // Stands in for the host's authentication.
         app.Use((context, next) =>
         {
             var headers = context.Request.Headers;
             context.User = new ClaimsPrincipal(new ClaimsIdentity(
-                headers["X-Roles"].ToString().Split(',').Select(role => new Claim(ClaimTypes.Role, role))
-                    .Append(new Claim(ClaimTypes.Name, "ann")).Append(new Claim("tenant", headers["X-Tenant"].ToString())),
+                headers["X-Roles"].ToString().Split(',').Select(role => new Claim(ClaimTypes.Role, role)).Append(new Claim("tenant", headers["X-Tenant"].ToString())),
                 "Test"));
             return next(context);
         });
@@ -50,25 +45,24 @@ internal static class TestHosts
     internal static T Get<T>(this WebApplication app)
         where T : notnull => app.Services.GetRequiredService<T>();
 
-    internal static WorkflowDefinition Definition(params WorkflowStep[] steps) =>
-        new(new WorkflowMetadata(new WorkflowId("order"), 1, Acme), steps);
+    internal static void Advance(this WebApplication app, TimeSpan time) => ((ManualClock)app.Get<IClockPort>()).UtcNow += time;
+
+    internal static WorkflowDefinition Definition(params WorkflowStep[] steps) => new(new(new("order"), 1, Acme), steps);
 
     internal static WorkflowStep Step(WorkflowStepKind kind, string name, TimeSpan? duration = null) => new(name, kind, name, duration);
 
     internal static async Task<WorkflowInstanceId> StartAsync(this WebApplication app, params WorkflowStep[] steps)
     {
         Assert.Null(Code(await app.Get<IWorkflowDefinitionStore>().SaveAsync(Acme, Definition(steps), default)));
-        return (await app.Get<IWorkflowRuntime>().StartAsync(Acme, new WorkflowId("order"), 1, "{}", default)).GetValue();
+        return (await app.Get<IWorkflowRuntime>().StartAsync(Acme, new("order"), 1, "{}", default)).GetValue();
     }
 
     internal static Task<WorkflowInstance> WaitForAsync(this WebApplication app, WorkflowInstanceId id, Func<WorkflowInstance, bool> done) =>
-        EventuallyAsync(async () => (await app.Get<IInstanceStore>().ListAsync(Acme, default)).GetValue()
-            .FirstOrDefault(instance => instance.InstanceId == id && done(instance)));
+        EventuallyAsync(async () => (await app.Get<IInstanceStore>().ListAsync(Acme, default)).GetValue().FirstOrDefault(i => i.InstanceId == id && done(i)));
 
     internal static Task<HumanTask> WaitForTaskAsync(this WebApplication app, Func<HumanTask, bool> done) =>
         EventuallyAsync(async () => (await app.Get<ITaskStore>().ListAsync(Acme, default)).GetValue().FirstOrDefault(done));
 
-    /// <summary>Runs a one-task workflow to Completed: its task is created, claimed and completed.</summary>
     internal static async Task<HumanTask> RunTaskWorkflowAsync(this WebApplication app)
     {
         var id = await app.StartAsync(Step(WorkflowStepKind.HumanTask, "review"));

@@ -2,19 +2,11 @@ using Grpc.Core;
 
 namespace BriveRel.Activities.Grpc;
 
-public sealed class ActivityWorkerGrpcService : ActivityWorker.ActivityWorkerBase
+public sealed class ActivityWorkerGrpcService(GrpcActivityWorkerService worker) : ActivityWorker.ActivityWorkerBase
 {
-    private readonly GrpcActivityWorkerService _worker;
-
-    public ActivityWorkerGrpcService(GrpcActivityWorkerService worker)
-    {
-        ArgumentNullException.ThrowIfNull(worker);
-        _worker = worker;
-    }
-
     public override Task<GrpcActivityExecuteResponse> ExecuteActivity(GrpcActivityExecuteRequest request, ServerCallContext context) =>
-        _worker.ExecuteActivityAsync(request, context.CancellationToken);
+        worker.ExecuteActivityAsync(request, context.CancellationToken);
 
     public override Task<GrpcHealthCheckResponse> HealthCheck(GrpcHealthCheckRequest request, ServerCallContext context) =>
-        _worker.HealthCheckAsync(context.CancellationToken);
+        worker.HealthCheckAsync(context.CancellationToken);
 }

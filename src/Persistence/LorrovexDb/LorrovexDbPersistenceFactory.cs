@@ -2,24 +2,24 @@ using LiteDB;
 using LorrovexDb;
 using Velreza.Result;
 using Velreza.Result.Errors;
+using Opened = (LorrovexDb.LorrovexLiveDatabase, BriveRel.Persistence.LorrovexDb.LorrovexDbEventStore, BriveRel.Persistence.LorrovexDb.LorrovexDbDefinitionStore,
+    BriveRel.Persistence.LorrovexDb.LorrovexDbInstanceStore, BriveRel.Persistence.LorrovexDb.LorrovexDbTaskStore, BriveRel.Persistence.LorrovexDb.LorrovexDbWorkflowSnapshotStore);
 
 namespace BriveRel.Persistence.LorrovexDb;
 
 public static class LorrovexDbPersistenceFactory
 {
-    public static Result<(LorrovexLiveDatabase, LorrovexDbEventStore, LorrovexDbDefinitionStore, LorrovexDbInstanceStore, LorrovexDbTaskStore, LorrovexDbWorkflowSnapshotStore)> TryOpenOrCreate(string path)
+    public static Result<Opened> TryOpenOrCreate(string path)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(path);
         try
         {
             var database = new LorrovexLiveDatabase(path);
-            return Result.Success((database, new LorrovexDbEventStore(database), new LorrovexDbDefinitionStore(database),
-                new LorrovexDbInstanceStore(database), new LorrovexDbTaskStore(database), new LorrovexDbWorkflowSnapshotStore(database)));
+            return Result.Success<Opened>((database, new(database), new(database), new(database), new(database), new(database)));
         }
         catch (Exception ex) when (ex is IOException or LiteException or UnauthorizedAccessException)
         {
-            return Result.Error<(LorrovexLiveDatabase, LorrovexDbEventStore, LorrovexDbDefinitionStore, LorrovexDbInstanceStore, LorrovexDbTaskStore, LorrovexDbWorkflowSnapshotStore)>(
-                new SimpleError($"Could not open the LorrovexDb database at '{path}': {ex.Message}", "MWF_STORE_OPEN_FAILED"));
+            return Result.Error<Opened>(new SimpleError($"Could not open the LorrovexDb database at '{path}': {ex.Message}", "MWF_STORE_OPEN_FAILED"));
         }
     }
 }

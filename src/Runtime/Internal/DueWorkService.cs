@@ -2,19 +2,10 @@ using Microsoft.Extensions.Hosting;
 
 namespace BriveRel.Runtime.Internal;
 
-/// <summary>Holds work scheduled for a time and, on a short tick, runs what is due by the clock.</summary>
-public abstract class DueWorkService<T> : BackgroundService
+public abstract class DueWorkService<T>(IClockPort clock) : BackgroundService
 {
-    private static readonly TimeSpan Tick = TimeSpan.FromMilliseconds(100);
-    private readonly IClockPort _clock;
-    private readonly List<(DateTimeOffset DueAt, T Item)> _pending = new();
+    private readonly List<(DateTimeOffset DueAt, T Item)> _pending = [];
     private IDisposable? _subscription;
-
-    protected DueWorkService(IClockPort clock)
-    {
-        ArgumentNullException.ThrowIfNull(clock);
-        _clock = clock;
-    }
 
     public override Task StartAsync(CancellationToken cancellationToken)
     {
@@ -23,10 +14,10 @@ public abstract class DueWorkService<T> : BackgroundService
         return base.StartAsync(cancellationToken);
     }
 
-    public override async Task StopAsync(CancellationToken cancellationToken)
+    public override Task StopAsync(CancellationToken cancellationToken)
     {
         _subscription?.Dispose();
-        await base.StopAsync(cancellationToken).ConfigureAwait(false);
+        return base.StopAsync(cancellationToken);
     }
 
     protected abstract IDisposable Subscribe();
@@ -43,20 +34,20 @@ public abstract class DueWorkService<T> : BackgroundService
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        using var timer = new PeriodicTimer(Tick);
+        using var timer = new PeriodicTimer(TimeSpan.FromMilliseconds(100));
         while (await timer.WaitForNextTickAsync(stoppingToken).ConfigureAwait(false))
         {
-            List<(DateTimeOffset DueAt, T Item)> due;
-            var now = _clock.UtcNow;
+            var now = clock.UtcNow;
+            T[] due;
             lock (_pending)
             {
-                due = _pending.FindAll(entry => entry.DueAt <= now);
+                due = [.. _pending.Where(entry => entry.DueAt <= now).Select(entry => entry.Item)];
                 _pending.RemoveAll(entry => entry.DueAt <= now);
             }
 
-            foreach (var entry in due)
+            foreach (var item in due)
             {
-                await RunAsync(entry.Item, stoppingToken).ConfigureAwait(false);
+                await RunAsync(item, stoppingToken).ConfigureAwait(false);
             }
         }
     }

@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 
 namespace BriveRel.Runtime.Locking;
 
-/// <summary>A process-local lock: one semaphore per instance.</summary>
 public sealed class InMemoryInstanceExecutionLock : IInstanceExecutionLock
 {
     private readonly ConcurrentDictionary<(TenantId, WorkflowInstanceId), SemaphoreSlim> _semaphores = new();

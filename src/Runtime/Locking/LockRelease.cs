@@ -1,6 +1,5 @@
 namespace BriveRel.Runtime.Locking;
 
-/// <summary>Runs its release once, on the first dispose.</summary>
 internal sealed class LockRelease(Func<ValueTask> release) : IAsyncDisposable
 {
     private int _released;
