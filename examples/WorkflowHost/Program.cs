@@ -40,7 +40,7 @@ builder.WebHost.ConfigureKestrel(kestrel =>
                 if (tls.RequireClientCertificate)
                 {
                     // Only client certificates issued by the given CA get in.
-                    var authority = X509Certificate2.CreateFromPemFile(tls.ClientCertificateAuthorityPath!);
+                    var authority = X509CertificateLoader.LoadCertificateFromFile(tls.ClientCertificateAuthorityPath!);
                     https.ClientCertificateMode = ClientCertificateMode.RequireCertificate;
                     https.ClientCertificateValidation = (certificate, _, _) =>
                     {
