@@ -2,5 +2,5 @@ namespace BriveRel.AspNetCore.Tests;
 
 internal sealed class ManualClock : IClockPort
 {
-    public DateTimeOffset UtcNow { get; set; } = DateTimeOffset.UnixEpoch;
+    public DateTimeOffset UtcNow { get; set; }
 }

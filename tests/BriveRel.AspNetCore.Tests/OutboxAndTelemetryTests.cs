@@ -14,7 +14,13 @@ public class OutboxAndTelemetryTests
     {
         var seen = new List<(string, object?)>();
         using var listener = new MeterListener();
-        listener.InstrumentPublished = (instrument, l) => l.EnableMeasurementEvents(instrument);
+        listener.InstrumentPublished = (instrument, l) =>
+        {
+            if (instrument.Meter.Name == OpenTelemetryWorkflowInstrumentation.MeterName)
+            {
+                l.EnableMeasurementEvents(instrument);
+            }
+        };
         listener.SetMeasurementEventCallback<long>((instrument, _, tags, _) => seen.Add((instrument.Name, tags[0].Value)));
         listener.Start();
         await using var app = await StartAsync(services => services

@@ -2,7 +2,7 @@ using System.Collections.Immutable;
 
 namespace BriveRel.Runtime.Internal;
 
-/// <summary>Hands each published value to the observers subscribed at that moment, on the publisher's thread.</summary>
+// Observers run on the publisher's thread.
 internal sealed class ObservableStream<T> : IObservable<T>
 {
     private ImmutableList<IObserver<T>> _observers = ImmutableList<IObserver<T>>.Empty;
