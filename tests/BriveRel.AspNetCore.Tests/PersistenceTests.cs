@@ -23,6 +23,7 @@ public class PersistenceTests
             await first.WaitForAsync(id, _ => true);
         }
 
+        File.Open(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
         await using var second = await StartAsync(configure);
         Assert.Equal("DeployDefinition", Assert.Single((await second.Get<IAdminAuditStore>().ListAsync(Acme, 10, default)).GetValue()).Action);
         await second.WaitForAsync(id, instance => instance.Status == WorkflowInstanceStatus.Running);
