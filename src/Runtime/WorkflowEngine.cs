@@ -103,6 +103,8 @@ public sealed class WorkflowEngine(
 
     private static Task<Result<T>> Fail<T>(string message, string code) => Task.FromResult(Result.Error<T>(new SimpleError(message, code)));
 
+    private static Task<Result<HumanTask>> NoTaskStore() => Fail<HumanTask>("Human tasks need a task store.", "MWF_TASK_STORE_MISSING");
+
     private async Task<Result> ChangeAsync(TenantId tenantId, WorkflowInstanceId instanceId, Func<WorkflowDefinition, WorkflowInstance, Task<Result>> change, CancellationToken cancellationToken)
     {
         await using (await executionLock.AcquireAsync(tenantId, instanceId, cancellationToken).ConfigureAwait(false))
@@ -230,14 +232,14 @@ public sealed class WorkflowEngine(
 
     private async Task<Result<HumanTask>> LoadTaskAsync(TenantId tenantId, string taskId, CancellationToken cancellationToken) =>
         tasks is null
-            ? await Fail<HumanTask>("Human tasks need a task store.", "MWF_TASK_STORE_MISSING").ConfigureAwait(false)
+            ? await NoTaskStore().ConfigureAwait(false)
             : await tasks.LoadAsync(tenantId, taskId, cancellationToken).ConfigureAwait(false);
 
     private async Task<Result<HumanTask>> SaveTaskAsync(HumanTask task, string phase, CancellationToken cancellationToken)
     {
         if (tasks is null)
         {
-            return await Fail<HumanTask>("Human tasks need a task store.", "MWF_TASK_STORE_MISSING").ConfigureAwait(false);
+            return await NoTaskStore().ConfigureAwait(false);
         }
 
         var saved = await tasks.SaveAsync(task, cancellationToken).ConfigureAwait(false);
