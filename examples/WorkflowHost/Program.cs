@@ -1,9 +1,8 @@
-// Example host: the host's part around the workflow library (authentication, Kestrel, starting instances).
+// Example host: authentication, Kestrel and starting instances; no more.
 using System.Net;
 using System.Security.Claims;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
-using System.Threading.Channels;
 using BriveRel.Activities;
 using BriveRel.AspNetCore;
 using BriveRel.Runtime;
@@ -21,10 +20,9 @@ builder.Services.AddLorrovexWorkflow(workflow =>
         "LorrovexDb" => workflow.UseLorrovexDbPersistence(databasePath),
         _ => workflow,
     };
-    workflow.UseTimerWheel().UseOpenTelemetryInstrumentation();
+    workflow.UseTimerWheel();
 });
-builder.Services.AddLorrovexWorkflowAuthorization().AddLorrovexWorkflowGrpc();
-builder.Services.AddLorrovexWorkflowLifecycleOutbox().AddLorrovexWorkflowRoboticoOutbox();
+builder.Services.AddLorrovexWorkflowAuthorization().AddLorrovexWorkflowGrpc().AddLorrovexWorkflowRoboticoOutbox();
 
 var tls = LorrovexWorkflowGrpcTlsOptions.FromEnvironment();
 builder.WebHost.ConfigureKestrel(kestrel =>
@@ -39,7 +37,6 @@ builder.WebHost.ConfigureKestrel(kestrel =>
             {
                 if (tls.RequireClientCertificate)
                 {
-                    // Only client certificates issued by the given CA get in.
                     var authority = X509CertificateLoader.LoadCertificateFromFile(tls.ClientCertificateAuthorityPath!);
                     https.ClientCertificateMode = ClientCertificateMode.RequireCertificate;
                     https.ClientCertificateValidation = (certificate, _, _) =>
@@ -57,20 +54,10 @@ builder.WebHost.ConfigureKestrel(kestrel =>
 });
 
 var app = builder.Build();
-app.Services.GetRequiredService<OpenTelemetryWorkflowInstrumentation>();
 app.Services.GetRequiredService<LocalActivityHost>().Register("annotate", (input, _) =>
-    Task.FromResult(new JsonObject { ["annotated"] = JsonNode.Parse(input), ["inputLength"] = input.Length }.ToJsonString()));
-var lifecycle = app.Services.GetRequiredService<ChannelReader<LorrovexWorkflowOutboxMessage>>();
-_ = Task.Run(async () =>
-{
-    await foreach (var message in lifecycle.ReadAllAsync())
-    {
-        app.Logger.LogInformation("Lifecycle {EventType} of {InstanceId}: {Payload}", message.EventType, message.InstanceId, message.Payload);
-    }
-});
+    Task.FromResult(new JsonObject { ["annotated"] = JsonNode.Parse(input) }.ToJsonString()));
 
-// Stand-in for the host's authentication, for trying the example only: the user comes from the
-// X-User, X-Roles (comma separated) and X-Tenant headers; no X-User header, no user.
+// Stand-in for the host's authentication, for trying the example: X-User, X-Roles and X-Tenant.
 app.Use((context, next) =>
 {
     var headers = context.Request.Headers;
@@ -87,7 +74,6 @@ app.Use((context, next) =>
 });
 app.UseAuthorization();
 
-// Starting instances is the host's part: the library has no start route.
 app.MapPost("/start/{workflowId}/{version:int}", async (
     string workflowId, int version, HttpRequest request, IWorkflowRuntime runtime, IWorkflowTenantAccessor tenants, ClaimsPrincipal user, string? tenant) =>
 {

@@ -1,6 +1,6 @@
 namespace BriveRel.Persistence;
 
-/// <summary>List gives the documents whose key starts with keyPrefix, in ordinal key order.</summary>
+// List is in ordinal key order.
 public interface IDocumentCollection<T>
 {
     T? Find(string key);

@@ -4,7 +4,7 @@ using Velreza.Result;
 
 namespace BriveRel.Persistence;
 
-/// <summary>One document per held key, with its owner and expiry; the unique key settles a race.</summary>
+// One document per held key; the unique key settles a race.
 public class LiteInstanceLockStore(ILiteDatabase database, string collectionName) : IInstanceLockStore
 {
     private readonly ILiteCollection<BsonDocument> _locks = database.GetCollection(collectionName);

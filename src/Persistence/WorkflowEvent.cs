@@ -1,4 +1,4 @@
 namespace BriveRel.Persistence;
 
-/// <summary>Instance is the instance as it stands after the event.</summary>
+// Instance is the state after the event.
 public sealed record WorkflowEvent(WorkflowInstance Instance, string Type, string? StepId, DateTimeOffset RecordedAt);

@@ -1,4 +1,4 @@
 namespace BriveRel.Runtime;
 
-/// <summary>Phase is "Created", "Claimed", "Completed" or "Escalated".</summary>
+// Phase: Created, Claimed, Completed or Escalated.
 public sealed record HumanTaskLifecycle(TenantId TenantId, WorkflowInstanceId InstanceId, string TaskId, string Phase, DateTimeOffset? DueAt);

@@ -3,7 +3,7 @@ using BriveRel.Runtime.Internal;
 
 namespace BriveRel.Runtime;
 
-// A host's OpenTelemetry SDK listens to this meter by MeterName; no OpenTelemetry package is needed here.
+// A host's OpenTelemetry SDK listens to this meter by MeterName.
 public sealed class OpenTelemetryWorkflowInstrumentation : IDisposable
 {
     public const string MeterName = "BriveRel.Workflow";

@@ -8,7 +8,7 @@ using Velreza.Result.Errors;
 
 namespace BriveRel.Runtime;
 
-// Every change holds the instance's execution lock and appends one event, whose instance is the state from then on.
+// Every change holds the instance's lock and appends one event, which carries the new state.
 public sealed class WorkflowEngine(
     IEventStore events,
     IWorkflowDefinitionStore definitions,
@@ -113,7 +113,7 @@ public sealed class WorkflowEngine(
         }
     }
 
-    /// <summary>Applies a change to a Running instance; the caller holds its lock.</summary>
+    // The caller holds the instance's lock.
     private async Task<Result> ApplyAsync(TenantId tenantId, WorkflowInstanceId instanceId, Func<WorkflowDefinition, WorkflowInstance, Task<Result>> change, CancellationToken cancellationToken)
     {
         var loaded = await LoadInstanceAsync(tenantId, instanceId, cancellationToken).ConfigureAwait(false);
@@ -132,7 +132,7 @@ public sealed class WorkflowEngine(
         return definition.IsError(out error) ? Result.Error(error) : await change(definition.GetValue(), instance).ConfigureAwait(false);
     }
 
-    /// <summary>Runs a change on a task as it stands under its instance's lock, so two changes of one task cannot both pass.</summary>
+    // The task is read again under its instance's lock, so two changes of it cannot both pass.
     private async Task<Result<HumanTask>> ChangeTaskAsync(TenantId tenantId, string taskId, Func<HumanTask, Task<Result<HumanTask>>> change, CancellationToken cancellationToken)
     {
         var loaded = await LoadTaskAsync(tenantId, taskId, cancellationToken).ConfigureAwait(false);
@@ -148,7 +148,7 @@ public sealed class WorkflowEngine(
         }
     }
 
-    /// <summary>The latest snapshot, then the events after it; the last one read is the state.</summary>
+    // The last event after the latest snapshot is the state.
     private async Task<Result<WorkflowInstance>> LoadInstanceAsync(TenantId tenantId, WorkflowInstanceId instanceId, CancellationToken cancellationToken)
     {
         var snapshot = snapshots is null ? null : await snapshots.LoadAsync(tenantId, instanceId, cancellationToken).ConfigureAwait(false);

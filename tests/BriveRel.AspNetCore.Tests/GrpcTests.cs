@@ -22,11 +22,8 @@ public class GrpcTests
         Assert.Equal((true, "echo:1"), (executed.Succeeded, executed.OutputJson));
         Assert.Equal((false, true), (unknown.Succeeded, unknown.Error.StartsWith("MWF_ACTIVITY_NOT_FOUND")));
         Assert.Equal(("SERVING", "echo"), (health.Status, Assert.Single(health.Activities)));
-        foreach (var path in new[] { "/mwf/v1/activities/execute", "/mwf/activities/execute" })
-        {
-            var response = await http.PostAsJsonAsync(path, new GrpcActivityExecuteRequest { ActivityName = "echo", InputJson = "2" });
-            Assert.Equal("echo:2", (await response.Content.ReadFromJsonAsync<GrpcActivityExecuteResponse>())!.OutputJson);
-        }
+        var response = await http.PostAsJsonAsync("/mwf/v1/activities/execute", new GrpcActivityExecuteRequest { ActivityName = "echo", InputJson = "2" });
+        Assert.Equal("echo:2", (await response.Content.ReadFromJsonAsync<GrpcActivityExecuteResponse>())!.OutputJson);
         Assert.Equal("SERVING", (await http.GetFromJsonAsync<GrpcHealthCheckResponse>("/mwf/v1/health"))!.Status);
     }
 

@@ -6,7 +6,7 @@ namespace BriveRel.Runtime.Internal;
 
 public static class BoundedChannelWrite
 {
-    /// <summary>Writes without waiting: a full channel is an error, not a stall on the caller's thread.</summary>
+    // A full channel is an error, not a stall on the caller's thread.
     public static Result WriteObserved<T>(ChannelWriter<T> writer, T item)
     {
         ArgumentNullException.ThrowIfNull(writer);
