@@ -68,7 +68,14 @@ public sealed class LorrovexWorkflowRoboticoOutboxService : BackgroundService
         // The loop ends when the stopping token fires or the queue is completed and empty.
         await foreach (var item in _publishQueue.Reader.ReadAllAsync(stoppingToken).ConfigureAwait(false))
         {
-            await PublishAsync(item, stoppingToken).ConfigureAwait(false);
+            // Stopping spares the message in hand, and a failed publish does not end the loop.
+            try
+            {
+                await PublishAsync(item, CancellationToken.None).ConfigureAwait(false);
+            }
+            catch (Exception)
+            {
+            }
         }
     }
 

@@ -125,11 +125,18 @@ public static class LorrovexWorkflowServiceCollectionExtensions
         services.RemoveAll<ITaskStore>();
         services.RemoveAll<IWorkflowSnapshotStore>();
         services.RemoveAll<IAdminAuditStore>();
+        // A durable outbox needs the bundle removed below, so the in-memory bridge takes its place.
+        if (services.Any(d => d.ServiceType == typeof(LorrovexDbPersistenceBundle) || d.ServiceType == typeof(LorrovexDocsPersistenceBundle)))
+        {
+            services.TryAddSingleton<InMemoryOutbox>();
+            services.Replace(ServiceDescriptor.Singleton<IOutbox>(sp => sp.GetRequiredService<InMemoryOutbox>()));
+        }
+
         services.RemoveAll<LorrovexDocsPersistenceBundle>();
         services.RemoveAll<LorrovexDbPersistenceBundle>();
         // In this mode no IInstanceLockStore is registered. The lock is process-local only.
         RemoveExecutionLock(services);
-        // No IOutbox is registered here. An outbox, if one is used, comes from
+        // No other IOutbox is registered here. An outbox, if one is used, comes from
         // AddLorrovexWorkflowRoboticoOutbox.
         services.AddSingleton<IEventStore, InMemoryEventStore>();
         services.AddSingleton<IWorkflowDefinitionStore, InMemoryDefinitionStore>();

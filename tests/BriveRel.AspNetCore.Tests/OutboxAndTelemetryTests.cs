@@ -46,6 +46,7 @@ public class OutboxAndTelemetryTests
     [InlineData("OutboxMessage", true)]
     [InlineData("OutboxMessage", false)]
     [InlineData("mwf_outbox", true)]
+    [InlineData("", true)]
     public async Task The_robotico_outbox_commits_each_event_to_memory_or_the_persistence_file(string? collection, bool outboxFirst)
     {
         var path = Path.GetTempFileName();
@@ -56,13 +57,14 @@ public class OutboxAndTelemetryTests
             {
                 "OutboxMessage" => workflow.UseLorrovexDbPersistence(path),
                 "mwf_outbox" => workflow.UseLorrovexDocsPersistence(path),
+                "" => workflow.UseLorrovexDbPersistence(path).UseInMemoryPersistence(),
                 _ => workflow,
             });
             _ = outboxFirst ? services : services.AddLorrovexWorkflowRoboticoOutbox();
         }))
         {
             await app.RunTaskWorkflowAsync();
-            if (collection is null)
+            if (collection is null or "")
             {
                 var outbox = Assert.IsType<InMemoryOutbox>(app.Get<IOutbox>());
                 await EventuallyAsync(() => Task.FromResult(outbox.Messages.Count == 2 ? outbox : null));
@@ -72,5 +74,41 @@ public class OutboxAndTelemetryTests
 
         using var database = new LiteDatabase(path);
         Assert.Equal(2, database.GetCollection(collection).Count());
+    }
+
+    [Fact]
+    public async Task The_robotico_outbox_outlives_a_failed_commit_and_a_stop_mid_publish()
+    {
+        var outbox = new FlakyOutbox();
+        await using var app = await StartAsync(services => services.AddSingleton<IOutbox>(outbox).AddLorrovexWorkflow().AddLorrovexWorkflowRoboticoOutbox());
+        await app.RunTaskWorkflowAsync();
+        await EventuallyAsync(() => Task.FromResult(outbox.Messages.Count == 2 ? outbox : null));
+
+        var stopping = app.StopAsync();
+        outbox.Gate.SetResult();
+        await stopping;
+        Assert.Equal(2, outbox.Committed);
+    }
+
+    // Fails the first commit; holds the second message until Gate opens or the token is canceled.
+    private sealed class FlakyOutbox : IOutbox
+    {
+        internal List<object> Messages { get; } = [];
+
+        internal TaskCompletionSource Gate { get; } = new();
+
+        internal int Committed { get; private set; }
+
+        public async Task EnqueueAsync<TMessage>(TMessage message, CancellationToken cancellationToken)
+        {
+            Messages.Add(message!);
+            if (Messages.Count == 2)
+            {
+                await Gate.Task.WaitAsync(cancellationToken);
+            }
+        }
+
+        public Task CommitAsync(CancellationToken cancellationToken) =>
+            Messages.Count == 1 ? throw new IOException() : Task.FromResult(Committed = Messages.Count);
     }
 }
