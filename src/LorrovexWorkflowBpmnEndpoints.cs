@@ -1,3 +1,4 @@
+using System.Security.Claims;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
@@ -22,7 +23,7 @@ internal static class LorrovexWorkflowBpmnEndpoints
         int version,
         IWorkflowDefinitionStore definitionStore,
         IWorkflowTenantAccessor tenantAccessor,
-        System.Security.Claims.ClaimsPrincipal user,
+        ClaimsPrincipal user,
         string? tenant,
         CancellationToken cancellationToken)
     {
@@ -54,7 +55,7 @@ internal static class LorrovexWorkflowBpmnEndpoints
         IWorkflowDefinitionStore definitionStore,
         IAdminAuditStore auditStore,
         IWorkflowTenantAccessor tenantAccessor,
-        System.Security.Claims.ClaimsPrincipal user,
+        ClaimsPrincipal user,
         string? tenant,
         CancellationToken cancellationToken)
     {

@@ -14,7 +14,7 @@ public sealed class LorrovexWorkflowForbiddenAuthorizationHandler : IAuthorizati
         RequestDelegate next,
         HttpContext context,
         AuthorizationPolicy policy,
-        Microsoft.AspNetCore.Authorization.Policy.PolicyAuthorizationResult authorizeResult)
+        PolicyAuthorizationResult authorizeResult)
     {
         if (authorizeResult.Succeeded)
         {

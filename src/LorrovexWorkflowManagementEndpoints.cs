@@ -1,4 +1,5 @@
 using System.Security.Claims;
+using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
@@ -131,7 +132,7 @@ public static class LorrovexWorkflowManagementEndpoints
             "SignalInstance",
             user,
             id,
-            System.Text.Json.JsonSerializer.Serialize(request),
+            JsonSerializer.Serialize(request),
             cancellationToken).ConfigureAwait(false);
         if (audited.IsError(out var auditError))
         {
@@ -183,7 +184,7 @@ public static class LorrovexWorkflowManagementEndpoints
             "DeployDefinition",
             user,
             definition.Metadata.WorkflowId.Value,
-            System.Text.Json.JsonSerializer.Serialize(new { definition.Metadata.WorkflowId, definition.Metadata.Version }),
+            JsonSerializer.Serialize(new { definition.Metadata.WorkflowId, definition.Metadata.Version }),
             cancellationToken).ConfigureAwait(false);
         if (audited.IsError(out var auditError))
         {
