@@ -1,8 +1,6 @@
-using System.Collections.Concurrent;
 using System.Threading.Channels;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
-using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Options;
 using LorrovexDb;
 using BriveRel.Activities;
@@ -12,7 +10,6 @@ using BriveRel.Persistence.LorrovexDocs;
 using BriveRel.Runtime;
 using BriveRel.Runtime.Locking;
 using BriveRel.Activities.Grpc;
-using Microsoft.AspNetCore.Http;
 using Robotico.Outbox;
 using Robotico.Outbox.InMemory;
 
