@@ -136,7 +136,7 @@ public sealed class WorkflowEngine(
     private async Task<Result<HumanTask>> ChangeTaskAsync(TenantId tenantId, string taskId, Func<HumanTask, Task<Result<HumanTask>>> change, CancellationToken cancellationToken)
     {
         var loaded = await LoadTaskAsync(tenantId, taskId, cancellationToken).ConfigureAwait(false);
-        if (loaded.IsError(out var error))
+        if (loaded.IsError(out _))
         {
             return loaded;
         }
@@ -144,7 +144,7 @@ public sealed class WorkflowEngine(
         await using (await executionLock.AcquireAsync(tenantId, loaded.GetValue().InstanceId, cancellationToken).ConfigureAwait(false))
         {
             loaded = await LoadTaskAsync(tenantId, taskId, cancellationToken).ConfigureAwait(false);
-            return loaded.IsError(out error) ? loaded : await change(loaded.GetValue()).ConfigureAwait(false);
+            return loaded.IsError(out _) ? loaded : await change(loaded.GetValue()).ConfigureAwait(false);
         }
     }
 
